@@ -342,10 +342,44 @@ namespace mibelia {
                 _isAVRConnection = true;
             }
         }
+        /// <summary>
+        /// Sends the status query "CR0" and accepts the status replies that
+        /// MIBELIASanyoConnection.CheckIfConnectedToSanyo accepts.
+        /// </summary>
         public void checkForSanyoConnection() {
+            _isSanyoConnection = checkReply("CR0\r", reply => MIBELIASanyoConnection.StatusReplies.Contains(reply));
         }
+        /// <summary>
+        /// A Vivitek projector answers its status query with "P" and the status digit, or "F".
+        /// </summary>
         public void checkForVivitekConnection()
         {
+            _isVivitekConnection = checkReply("V99G0007\r", reply => reply.StartsWith("P"));
+        }
+        /// <summary>
+        /// Sends query and tests the reply read up to the next CR. A port that was closed on entry
+        /// is opened and closed again on every path; any exception, such as a timeout, gives false.
+        /// </summary>
+        private bool checkReply(string query, Func<string, bool> accept)
+        {
+            lock (_locker) {
+                bool openFlag = IsOpen;
+                try {
+                    if (!openFlag) {
+                        Open();
+                        if (!IsOpen)
+                            return false;
+                    }
+                    Write(query);
+                    string reply = ReadTo("\r");
+                    if (!openFlag) Close();
+                    return accept(reply);
+                }
+                catch (Exception) {
+                    if (!openFlag) Close();
+                    return false;
+                }
+            }
         }
         /// <summary>
         /// This sends command, waits 100 ms and takes whatever has arrived by then. The result is

@@ -51,6 +51,8 @@ namespace mibelia
             {
                 try
                 {
+                    // Disconnect closes the client, and a closed TcpClient cannot connect again.
+                    _client = new TcpClient();
                     IAsyncResult result = _client.BeginConnect(_ip, _port, new AsyncCallback(_connectCallback), _client);
                     result.AsyncWaitHandle.WaitOne(TimeSpan.FromSeconds(connectTimeout));
                     if(!_client.Connected)

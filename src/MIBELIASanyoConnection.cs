@@ -1,5 +1,6 @@
 using System;
 using System.IO.Ports;
+using System.Linq;
 using System.Net.Sockets;
 using System.Windows;
 using mibelia.LogBase;
@@ -36,6 +37,12 @@ namespace mibelia
 
         private string _PIN = "0000";
 
+        /// <summary>
+        /// The replies of a projector to the status query "CR0". MIBELIAComConnection's serial
+        /// port check accepts the same ones.
+        /// </summary>
+        internal static readonly string[] StatusReplies = { "80", "00", "40", "20", "10", "28", "88", "24", "04", "21", "81" };
+
         public MIBELIASanyoConnection(Logger extlogger, string comPort, int timeout = 3000, bool synced = true, int boudrate = 19200, Parity parity = Parity.None, int databits = 8, StopBits stopbits = StopBits.One)
         {
             lock (_locker)
@@ -56,7 +63,7 @@ namespace mibelia
             }
         }
 
-        public MIBELIASanyoConnection(Logger extlogger, int tcpPort, string ip, bool synced = true)
+        public MIBELIASanyoConnection(Logger extlogger, int tcpPort, string ip, bool synced = true, string pin = "")
         {
             lock (_locker)
             {
@@ -68,6 +75,9 @@ namespace mibelia
                 _communicationMethod = 1;
                 _netConnection = new MIBELIANetworkConnection(_ip, _tcpPort);
                 _isConnected = false;
+                // Without a configured PIN the connection keeps its own.
+                if (!string.IsNullOrEmpty(pin))
+                    _PIN = pin;
             }
         }
 
@@ -158,21 +168,7 @@ namespace mibelia
                 Write("CR0");
                 string result = Read();
 
-
-                if (result.Equals("80") ||
-                    result.Equals("00") ||
-                    result.Equals("40") ||
-                    result.Equals("20") ||
-                    result.Equals("10") ||
-                    result.Equals("28") ||
-                    result.Equals("88") ||
-                    result.Equals("24") ||
-                    result.Equals("04") ||
-                    result.Equals("21") ||
-                    result.Equals("81"))
-                    return true;
-                else
-                    return false;
+                return StatusReplies.Contains(result);
             }
         }
 

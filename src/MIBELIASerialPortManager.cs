@@ -88,25 +88,31 @@ namespace mibelia
 
             // Only the first configured power-state command is used to probe Seemile devices. An
             // empty command collection makes this index throw, so construction fails.
-            _powerCheckCommand = mibeliaConfig.CmdsGETPOWERSTATE[0];
-            if (mibeliaConfig.NewSeemileCommandSet == 0)
-            {
-                // With the old command set a "!" terminator is ensured, e.g. "X" becomes "X!" and
-                // "X!" is left as is.
-                if(!_powerCheckCommand.EndsWith("!")) _powerCheckCommand += "!";
-            }
-            else
-            {
-                // With the new command set the command is wrapped with no check for existing
-                // framing, e.g. "X" becomes "\r*X#\r".
-                _powerCheckCommand = "\r*" + _powerCheckCommand + "#\r";
-            }
+            _powerCheckCommand = frameSeemileCommand(mibeliaConfig.CmdsGETPOWERSTATE[0], mibeliaConfig.NewSeemileCommandSet);
 
             serManager = new SerialPortManager();
             // Port classification runs only from this handler, each time the SerialPortManager
             // raises Changed.
             serManager.Changed += new SerManagerChangedEventHandler(SerPortsHaveChanged);
             logger.Info("Initialization of SerialPortManager completed.\n\n");
+        }
+
+        /// <summary>
+        /// Frames a Seemile command as the projectors take it; MIBELIAToSeemile frames its commands
+        /// the same way.
+        /// </summary>
+        internal static string frameSeemileCommand(string command, int newSeemileCommandSet)
+        {
+            if (newSeemileCommandSet == 0)
+            {
+                // With the old command set a "!" terminator is ensured, e.g. "X" becomes "X!" and
+                // "X!" is left as is.
+                if (!command.EndsWith("!")) command += "!";
+                return command;
+            }
+            // With the new command set the command is wrapped with no check for existing
+            // framing, e.g. "X" becomes "\r*X#\r".
+            return "\r*" + command + "#\r";
         }
 
         /// <summary>
@@ -291,7 +297,7 @@ namespace mibelia
                 labelConnections.Add(conn);
 
                 logger.Info(string.Format("  --> Checking port {0} for Vivitek ... \n", port));
-                Thread thread = new Thread(() => conn.checkForSanyoConnection());
+                Thread thread = new Thread(() => conn.checkForVivitekConnection());
                 labelThreads.Add(thread);
                 thread.Start();
             }

@@ -114,39 +114,46 @@ namespace mibelia
         public void UpdateAVRPortList(List<string> newPortList)
         {
             lock (_locker)
+                updatePortList(_currentAVRPorts, _connections, newPortList, "AVR", portName => new MIBELIAComConnection(portName, _portSpeed, logger, _timeout), logger);
+        }
+
+        /// <summary>
+        /// Closes and drops the connections of lost ports and opens those of new ones. The caller
+        /// holds its lock. MIBELIAToSeemile updates its projector ports with it too.
+        /// </summary>
+        internal static void updatePortList(List<string> currentPorts, List<MIBELIAComConnection> connections, List<string> newPortList, string device, Func<string, MIBELIAComConnection> newConnection, Logger logger)
+        {
+            logger.Info("Updating the serial connection(s)\n\t --> current port(s): ", currentPorts);
+            logger.Info($"\t --> new autodetected {device} port(s): ", newPortList);
+
+            List<string> portsToRemove = currentPorts.Except(newPortList).ToList();
+            foreach (string portName in portsToRemove)
             {
-                logger.Info("Updating the serial connection(s)\n\t --> current port(s): ", _currentAVRPorts);
-                logger.Info("\t --> new autodetected AVR port(s): ", newPortList);
+                logger.Info($"\t - {portName}\n");
+                currentPorts.Remove(portName);
 
-                List<string> portsToRemove = _currentAVRPorts.Except(newPortList).ToList();
-                foreach (string portName in portsToRemove)
+                int idx = -1;
+                for (int i = 0; i < connections.Count; i++)
+                    if (connections[i].port == portName)
+                        idx = i;
+
+                if (idx >= 0)
                 {
-                    logger.Info($"\t - {portName}\n");
-                    _currentAVRPorts.Remove(portName);
-
-                    int idx = -1;
-                    for (int i = 0; i < _connections.Count; i++)
-                        if (_connections[i].port == portName)
-                            idx = i;
-
-                    if (idx >= 0)
-                    {
-                        _connections[idx].Close();
-                        _connections.Remove(_connections[idx]);
-                    }
+                    connections[idx].Close();
+                    connections.Remove(connections[idx]);
                 }
-
-                List<string> portsToAdd = newPortList.Except(_currentAVRPorts).ToList();
-                foreach (string portName in portsToAdd)
-                {
-                    logger.Info($"\t + {portName}\n");
-                    _currentAVRPorts.Add(portName);
-                    MIBELIAComConnection newpconn = new MIBELIAComConnection(portName, _portSpeed, logger, _timeout);
-                    newpconn.Open();
-                    _connections.Add(newpconn);
-                }
-                logger.Info("Updating the serial connection(s) ist complete.\n");
             }
+
+            List<string> portsToAdd = newPortList.Except(currentPorts).ToList();
+            foreach (string portName in portsToAdd)
+            {
+                logger.Info($"\t + {portName}\n");
+                currentPorts.Add(portName);
+                MIBELIAComConnection newpconn = newConnection(portName);
+                newpconn.Open();
+                connections.Add(newpconn);
+            }
+            logger.Info("Updating the serial connection(s) ist complete.\n");
         }
 
         public void Connect()

@@ -7,7 +7,6 @@ using System.Threading;
 using System.Diagnostics;
 
 using Snake;
-using SnakeServer;
 using mibelia.LogBase;
 
 namespace mibelia
@@ -82,7 +81,7 @@ namespace mibelia
                 case 2:
                     logger.Info("Initializing the IP communication to VRWall version 1 projectors...\n");
                     _connections = new List<MIBELIASanyoConnection>();
-                    foreach (string beamerIP in mibeliaConfig.BeamerIPs) _connections.Add(new MIBELIASanyoConnection(logger, _mibeliaConfig.BeamerTCPPort, beamerIP, true));
+                    foreach (string beamerIP in mibeliaConfig.BeamerIPs) _connections.Add(new MIBELIASanyoConnection(logger, _mibeliaConfig.BeamerTCPPort, beamerIP, true, _mibeliaConfig.Pin));
 
                     _syncOnBarriers = false;
 
@@ -168,7 +167,7 @@ namespace mibelia
             foreach (MIBELIASanyoConnection conn in _connections) conn.Close();
         }
 
-        private string TrimNewLine(string s)
+        private static string TrimNewLine(string s)
         {
             if (string.IsNullOrEmpty(s)) return String.Empty;
             s = s.Trim(new char[] { '\r', '\n' });
@@ -276,6 +275,42 @@ namespace mibelia
         }
 
         /// <summary>
+        /// Reads a show controller's string. One code byte stands for a configured command list,
+        /// whose commands are joined with " " as MainWindow does; any other string holds commands
+        /// separated by spaces, and its closing "!" is the terminator, not part of a command.
+        /// MIBELIAToSeemile reads its strings the same way.
+        /// </summary>
+        internal static string clientCommands(MIBELIAConfiguration config, string command)
+        {
+            command = TrimNewLine(command);
+            if (command.Length != 1)
+                return command.TrimEnd('!');
+
+            switch ((byte)command[0])
+            {
+                case 0: return string.Join(" ", config.CmdsPOWERON);
+                case 1: return string.Join(" ", config.CmdsPOWEROFF);
+                case 2: break;
+                case 4: return string.Join(" ", config.CmdsHDMI);
+                case 12: return string.Join(" ", config.CmdsBLANK);
+                case 13: return string.Join(" ", config.CmdsUNBLANK);
+                case 14: return string.Join(" ", config.CmdsPOWEROFF);
+                case 18: return string.Join(" ", config.CmdsIMAGEREAL);
+                case 60: return string.Join(" ", config.CmdsSTATUSREAD);
+                case 160: return string.Join(" ", config.CmdsLAMPMODENORMAL);
+                case 170: return string.Join(" ", config.Cmds3DON);
+                case 171: return string.Join(" ", config.Cmds3DNVIDIA);
+                case 172: return string.Join(" ", config.Cmds3DOFF);
+                case 200: return string.Join(" ", config.CmdsMONODYNAMIC);
+                case 201: return string.Join(" ", config.CmdsSTEREOREAL);
+                case 202: return string.Join(" ", config.CmdsSTEREODYNAMIC);
+                case 203: return string.Join(" ", config.CmdsMONOREAL);
+                case 204: break;
+            }
+            return command;
+        }
+
+        /// <summary>
     	/// This fuction will be called by the client. Each command will be raised to a number of threads, which then call the fuction
     	/// processCommandSequenceSingle(MIBELIASanyoConnection, string commandSequence) for the actual handling of the command
     	/// </summary>
@@ -285,33 +320,8 @@ namespace mibelia
             {
                 _answers.Clear();
 
-                command = TrimNewLine(command);
+                command = clientCommands(_mibeliaConfig, command);
                 if (String.IsNullOrEmpty(command)) return;
-
-                if (command.Length == 1)
-                {
-                    switch ((byte)command[0])
-                    {
-                        case 0: command = _mibeliaConfig.CmdsPOWERON.ToString(); break;
-                        case 1: command = _mibeliaConfig.CmdsPOWEROFF.ToString(); break;
-                        case 2: break;
-                        case 4: command = _mibeliaConfig.CmdsHDMI.ToString(); break;
-                        case 12: command = _mibeliaConfig.CmdsBLANK.ToString(); break;
-                        case 13: command = _mibeliaConfig.CmdsUNBLANK.ToString(); break;
-                        case 14: command = _mibeliaConfig.CmdsPOWEROFF.ToString(); break;
-                        case 18: command = _mibeliaConfig.CmdsIMAGEREAL.ToString(); break;
-                        case 60: command = _mibeliaConfig.CmdsSTATUSREAD.ToString(); break;
-                        case 160: command = _mibeliaConfig.CmdsLAMPMODENORMAL.ToString(); break;
-                        case 170: command = _mibeliaConfig.Cmds3DON.ToString(); break;
-                        case 171: command = _mibeliaConfig.Cmds3DNVIDIA.ToString(); break;
-                        case 172: command = _mibeliaConfig.Cmds3DOFF.ToString(); break;
-                        case 200: command = _mibeliaConfig.CmdsMONODYNAMIC.ToString(); break;
-                        case 201: command = _mibeliaConfig.CmdsSTEREOREAL.ToString(); break;
-                        case 202: command = _mibeliaConfig.CmdsSTEREODYNAMIC.ToString(); break;
-                        case 203: command = _mibeliaConfig.CmdsMONOREAL.ToString(); break;
-                        case 204: break;
-                    }
-                }
 
                 logger.Info($"Received command: {command}\n");
 
@@ -351,7 +361,7 @@ namespace mibelia
         /// <summary>
         /// overriden functions of TCPHandlder for the server
         /// </summary>
-        class TCPHandler : TcpConnectionHandler
+        internal class TCPHandler : TcpConnectionHandler
         {
             private string _receivedStr;
             private List<string> _answers;

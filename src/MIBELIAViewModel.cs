@@ -1,4 +1,3 @@
-using Snake.Server;
 using mibelia.ViewModels;
 using System.Collections.Generic;
 using System.ComponentModel;

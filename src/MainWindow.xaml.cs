@@ -62,7 +62,7 @@ namespace mibelia
                 // Matching is exact and case-sensitive. This flag makes initTimerTick schedule the
                 // power-up sequence and hide the window.
                 if (args[i] == "/VRWall_ON") powerONMode = true;
-                if (args[i] == "/Minimized") WindowState = WindowState.Maximized;
+                if (args[i] == "/Minimized") WindowState = WindowState.Minimized;
             }
 
             // Fires once, 100 ms later. Elapsed runs on a thread-pool thread, not the UI thread.
@@ -167,13 +167,14 @@ namespace mibelia
                 // created only if still null.
                 if (serialPortManager == null)
                     serialPortManager = new MIBELIASerialPortManager(mibeliaConfig, serialManagerViewModel.logger);
-                serialPortManager.SanyoChanged += new MIBELIASerialPortManager.SanyoListChangedEventhandler(VivitekListChanged);
+                serialPortManager.VivitekChanged += new MIBELIASerialPortManager.VivitekListChangedEventhandler(VivitekListChanged);
             }
 
             if (mibeliaConfig.CommunicationMethod == 4)
             {
                 mainLogger.Info("Starting the commumication manager using the configured port(s): ", mibeliaConfig.BeamerSerialPorts);
                 mibeliaToSeemile = new MIBELIAToSeemile(mibeliaConfig, commandViewModel.logger);
+                mibeliaToSeemile.Connect();
                 if (mibeliaToSeemile != null)
                     mainLogger.Info("Commumication manager is running.\n\n");
                 else
@@ -206,6 +207,7 @@ namespace mibelia
                 {
                     mainLogger.Info("Starting the AVR commumication manager using the configured port(s): ", mibeliaConfig.AVRPorts);
                     mibeliaToAVR = new MIBELIAToAVR(mibeliaConfig, avrViewModel.logger);
+                    mibeliaToAVR.Connect();
                     if (mibeliaConfig != null)
                         mainLogger.Info("AVR commumication manager is running.\n\n");
                     else
@@ -310,13 +312,24 @@ namespace mibelia
         }
 
         /// <summary>
-        /// Only logs the detected port list.
+        /// Same pattern as SeemileListChanged, applied to Sanyo ports under method 0.
         /// </summary>
         public void SanyoListChanged(object sender, EventArgs e)
         {
             mainLogger.Info("New Sanyo/Panasonic/Canon Portlist detected: ", serialPortManager.activeSanyoPorts);
-            mainLogger.Info("Starting Sanyo/Panasonic/Canon commumication manager... ");
-            mainLogger.Info("OK \n\n");
+            mibeliaConfig.DynamicBeamerSerialPorts.Clear();
+            foreach (string port in serialPortManager.activeSanyoPorts)
+                mibeliaConfig.DynamicBeamerSerialPorts.Add(port);
+
+            if (mibeliaToSanyo == null)
+            {
+                mainLogger.Info("Starting Sanyo/Panasonic/Canon commumication manager... ");
+                mibeliaToSanyo = new MIBELIAToSanyo(mibeliaConfig, commandViewModel.logger);
+                mibeliaToSanyo.Connect();
+                mainLogger.Info("OK \n\n");
+            }
+            else
+                mibeliaToSanyo.UpdateSanyoPortList(mibeliaConfig.DynamicBeamerSerialPorts);
         }
 
         public void VivitekListChanged(object sender, EventArgs e)

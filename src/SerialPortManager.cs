@@ -9,6 +9,8 @@ using System.Diagnostics;
 
 namespace mibelia {
 
+    public delegate void SerManagerChangedEventHandler(object sender, EventArgs e);
+
     /// <summary>
     /// This class keeps a sorted list of COM port names of working Plug and Play devices. It raises
     /// Changed whenever that set differs from the previous scan.

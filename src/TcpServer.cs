@@ -1,6 +1,7 @@
 using System;
 using System.Text;
 using System.Collections;
+using System.Collections.Generic;
 using System.Net;
 using System.Net.Sockets;
 using System.Threading;
@@ -8,6 +9,63 @@ using mibelia.LogBase;
 
 namespace mibelia
 {
+	/// <summary>
+	/// Hands a show controller's command string to the manager that serves it.
+	/// </summary>
+	public delegate void processCommandDelegate( string command );
+
+	/// <summary>
+	/// Returns the manager's (port, answer) pairs of the last command.
+	/// </summary>
+	public delegate List<Tuple<string, string>> getAnswersDelegate( );
+
+	/// <summary>
+	/// The state of one accepted client connection, handed to the TcpConnectionHandler.
+	/// </summary>
+	public class TCPConnectionState
+	{
+		internal Socket _socket;
+		internal TcpServer _server;
+		internal TcpConnectionHandler _provider;
+		internal byte[] _buffer;
+
+		public EndPoint RemoteEndPoint
+		{
+			get { return _socket.RemoteEndPoint; }
+		}
+
+		/// <summary>
+		/// The number of received bytes waiting to be read.
+		/// </summary>
+		public int AvailableData
+		{
+			get { return _socket.Available; }
+		}
+
+		public int Read( byte[] buffer, int offset, int count )
+		{
+			return _socket.Receive( buffer, offset, count, SocketFlags.None );
+		}
+
+		public void Write( byte[] buffer, int offset, int count )
+		{
+			_socket.Send( buffer, offset, count, SocketFlags.None );
+		}
+
+		public void WriteByte( byte value )
+		{
+			Write( new byte[] { value }, 0, 1 );
+		}
+
+		/// <summary>
+		/// Closes the connection and removes it from its server.
+		/// </summary>
+		public void EndConnection( )
+		{
+			_server.DropConnection( this );
+		}
+	}
+
 	/// <summary>
 	/// The abstract class that provides the protocol code when used by TcpServer.
 	/// </summary>

@@ -1,0 +1,8 @@
+using System.Windows;
+
+namespace mibelia
+{
+    public partial class App : Application
+    {
+    }
+}
