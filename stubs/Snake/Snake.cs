@@ -108,7 +108,7 @@ namespace Snake
         }
 
         /// <summary>
-        /// Serves one client at a time until the thread is aborted. Waiting is done in short
+        /// Serves one request at a time until the thread is aborted. Waiting is done in short
         /// sleeps and bounded reads, so an abort is not held up by a blocking socket call.
         /// </summary>
         public void MainLoop()
@@ -147,38 +147,39 @@ namespace Snake
         }
 
         /// <summary>
-        /// Each request is two lines: the image path, then the outline as "x,y" pairs separated
-        /// by spaces. The answer is one line of the confirmed points in the same form.
+        /// A request is two lines: the image path, then the outline as "x,y" pairs separated by
+        /// spaces. The answer is one line of the confirmed points in the same form.
         /// </summary>
         private void serve(TcpClient client)
         {
             NetworkStream stream = client.GetStream();
             StreamReader reader = new StreamReader(stream, Encoding.ASCII);
-            StreamWriter writer = new StreamWriter(stream, Encoding.ASCII) { NewLine = "\n", AutoFlush = true };
-            string imagePath;
-            while ((imagePath = reader.ReadLine()) != null)
+            string imagePath = reader.ReadLine();
+            string outline = reader.ReadLine();
+            if (outline == null)
+                return;
+
+            Contour contour = new Contour();
+            foreach (string pair in outline.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries))
             {
-                Contour contour = new Contour();
-                foreach (string pair in (reader.ReadLine() ?? string.Empty).Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries))
-                {
-                    string[] xy = pair.Split(',');
-                    contour.AddPoint(int.Parse(xy[0]), int.Parse(xy[1]));
-                }
-
-                log($"Snake of {contour.Count()} points received for {imagePath}\n");
-                imagePathChanged?.Invoke(this, new ImagePathEventArgs { imagePath = imagePath });
-
-                // The server's and the view's participants: the view's OK signals only while
-                // the barrier has more than one.
-                snakeBarrier.AddParticipants(2);
-                snakeChanged?.Invoke(this, new SnakeEventArgs { contour = contour, postControl = true });
-                snakeBarrier.SignalAndWait();
-                snakeBarrier.RemoveParticipants(2);
-
-                string answer = string.Join(" ", newSnake.points.Select(p => $"{p.X},{p.Y}"));
-                log($"Confirmed snake: {answer}\n");
-                writer.WriteLine(answer);
+                string[] xy = pair.Split(',');
+                contour.AddPoint(int.Parse(xy[0]), int.Parse(xy[1]));
             }
+
+            log($"Snake of {contour.Count()} points received for {imagePath}\n");
+            imagePathChanged?.Invoke(this, new ImagePathEventArgs { imagePath = imagePath });
+
+            // The server's and the view's participants: the view's OK signals only while the
+            // barrier has more than one.
+            snakeBarrier.AddParticipants(2);
+            snakeChanged?.Invoke(this, new SnakeEventArgs { contour = contour, postControl = true });
+            snakeBarrier.SignalAndWait();
+            snakeBarrier.RemoveParticipants(2);
+
+            string answer = string.Join(" ", newSnake.points.Select(p => $"{p.X},{p.Y}"));
+            log($"Confirmed snake: {answer}\n");
+            byte[] bytes = Encoding.ASCII.GetBytes(answer + "\n");
+            stream.Write(bytes, 0, bytes.Length);
         }
 
         private void log(string message)
