@@ -22,17 +22,18 @@ namespace mibelia.Tests
                 avr.Connect();
                 try
                 {
-                    ShowController controller = new ShowController(mibeliaConfig.LocalArduinoPort);
-                    string reply = controller.Ask("LAMP on\r\n");
-                    Assert.StartsWith("2COM", reply);
-                    Assert.EndsWith("\n\r", reply);
-                    Assert.Equal(1, ShowController.CountOf(reply, "COM21:on"));
-                    Assert.Equal(1, ShowController.CountOf(reply, "COM22:on"));
+                    using (ShowController controller = new ShowController(mibeliaConfig.LocalArduinoPort))
+                    {
+                        string reply = controller.Ask("LAMP on\r\n");
+                        Assert.StartsWith("2COM", reply);
+                        Assert.EndsWith("\n\r", reply);
+                        Assert.Equal(1, ShowController.CountOf(reply, "COM21:on"));
+                        Assert.Equal(1, ShowController.CountOf(reply, "COM22:on"));
 
-                    // Code byte 11 stands for "LAMP status".
-                    Assert.Equal(1, ShowController.CountOf(controller.Ask("\x0b"), "COM22:on"));
-                    Assert.EndsWith("LAMP status\r\n", second.Device.Received);
-                    controller.Dispose();
+                        // Code byte 11 stands for "LAMP status".
+                        Assert.Equal(1, ShowController.CountOf(controller.Ask("\x0b"), "COM22:on"));
+                        Assert.EndsWith("LAMP status\r\n", second.Device.Received);
+                    }
                 }
                 finally
                 {

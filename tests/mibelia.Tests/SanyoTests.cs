@@ -34,18 +34,20 @@ namespace mibelia.Tests
                 MIBELIAConfiguration mibeliaConfig = config(port, "1234");
                 MIBELIAToSanyo sanyo = new MIBELIAToSanyo(mibeliaConfig, new Logger());
 
-                ShowController controller = new ShowController(mibeliaConfig.LocalPort);
-                string reply = controller.Ask("CR0 CR1!");
+                using (ShowController controller = new ShowController(mibeliaConfig.LocalPort))
+                {
+                    string reply = controller.Ask("CR0 CR1!");
 
-                Assert.StartsWith("4127.0.0.", reply);
-                foreach (string answer in new[] { "127.0.0.1:00", "127.0.0.1:1", "127.0.0.2:00", "127.0.0.2:1" })
-                    Assert.Equal(1, ShowController.CountOf(reply, answer));
+                    Assert.StartsWith("4127.0.0.", reply);
+                    foreach (string answer in new[] { "127.0.0.1:00", "127.0.0.1:1", "127.0.0.2:00", "127.0.0.2:1" })
+                        Assert.Equal(1, ShowController.CountOf(reply, answer));
 
-                // Code byte 60 stands for the configured status commands.
-                mibeliaConfig.CmdsSTATUSREAD = new List<string> { "CR1", "CR0" };
-                reply = controller.Ask("<");
-                Assert.Equal(2, ShowController.CountOf(reply, "127.0.0.2:00") + ShowController.CountOf(reply, "127.0.0.2:1"));
-                Assert.EndsWith("1234\r\nCR1\r\n\r1234\r\nCR0\r\n\r", second.Received);
+                    // Code byte 60 stands for the configured status commands.
+                    mibeliaConfig.CmdsSTATUSREAD = new List<string> { "CR1", "CR0" };
+                    reply = controller.Ask("<");
+                    Assert.Equal(2, ShowController.CountOf(reply, "127.0.0.2:00") + ShowController.CountOf(reply, "127.0.0.2:1"));
+                    Assert.EndsWith("1234\r\nCR1\r\n\r1234\r\nCR0\r\n\r", second.Received);
+                }
                 sanyo.Stop();
             }
         }
@@ -60,10 +62,13 @@ namespace mibelia.Tests
                 MIBELIAConfiguration mibeliaConfig = config(port, "");
                 MIBELIAToSanyo sanyo = new MIBELIAToSanyo(mibeliaConfig, new Logger());
 
-                string reply = new ShowController(mibeliaConfig.LocalPort).Ask("CR0!");
+                using (ShowController controller = new ShowController(mibeliaConfig.LocalPort))
+                {
+                    string reply = controller.Ask("CR0!");
 
-                Assert.Equal(1, ShowController.CountOf(reply, "127.0.0.1:00"));
-                Assert.Equal(1, ShowController.CountOf(reply, "127.0.0.2:ERR"));
+                    Assert.Equal(1, ShowController.CountOf(reply, "127.0.0.1:00"));
+                    Assert.Equal(1, ShowController.CountOf(reply, "127.0.0.2:ERR"));
+                }
                 sanyo.Stop();
             }
         }

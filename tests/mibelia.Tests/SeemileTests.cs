@@ -29,7 +29,9 @@ namespace mibelia.Tests
                 seemile.Connect();
                 try
                 {
-                    string reply = new ShowController(mibeliaConfig.LocalPort).Ask("pow=on pow=?!");
+                    string reply;
+                    using (ShowController controller = new ShowController(mibeliaConfig.LocalPort))
+                        reply = controller.Ask("pow=on pow=?!");
 
                     Assert.StartsWith("4COM", reply);
                     Assert.EndsWith("\n\r", reply);
@@ -57,7 +59,9 @@ namespace mibelia.Tests
                 seemile.Connect();
                 try
                 {
-                    string reply = new ShowController(mibeliaConfig.LocalPort).Ask("\0");
+                    string reply;
+                    using (ShowController controller = new ShowController(mibeliaConfig.LocalPort))
+                        reply = controller.Ask("\0");
 
                     Assert.Equal("\r*pow=on#\r\r*blank=off#\r", projector.Device.Received);
                     Assert.Equal(1, ShowController.CountOf(reply, "COM33:*blank=OFF#"));

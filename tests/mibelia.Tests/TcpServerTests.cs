@@ -31,7 +31,8 @@ namespace mibelia.Tests
 
                 for (int i = 0; i < 100 && server.CurrentConnections > 0; i++)
                     Thread.Sleep(20);
-                Assert.Equal("1COM1:00 \n\r", new ShowController(port).Ask("CR0!"));
+                using (ShowController controller = new ShowController(port))
+                    Assert.Equal("1COM1:00 \n\r", controller.Ask("CR0!"));
                 Assert.Equal("CR0!", received);
             }
             finally
