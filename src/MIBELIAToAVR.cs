@@ -268,11 +268,7 @@ namespace mibelia
             lock (_locker)
             {
                 _answers.Clear();
-                command = TrimString(command);
-                if (String.IsNullOrEmpty(command))
-                    return;
-
-                if (command.Length == 1)
+                if (command?.Length == 1)
                 {
                     switch ((byte)command[0])
                     {
@@ -320,6 +316,9 @@ namespace mibelia
                             break;
                     }
                 }
+                command = TrimString(command);
+                if (String.IsNullOrEmpty(command))
+                    return;
 
                 logger.Info($"Received command: {command}\n");
                 

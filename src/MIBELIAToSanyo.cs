@@ -282,11 +282,8 @@ namespace mibelia
         /// </summary>
         internal static string clientCommands(MIBELIAConfiguration config, string command)
         {
-            command = TrimNewLine(command);
-            if (command.Length != 1)
-                return command.TrimEnd('!');
-
-            switch ((byte)command[0])
+            // A code byte is looked up before trimming, since 10 and 13 are LF and CR.
+            switch (command?.Length == 1 ? (byte)command[0] : -1)
             {
                 case 0: return string.Join(" ", config.CmdsPOWERON);
                 case 1: return string.Join(" ", config.CmdsPOWEROFF);
@@ -307,7 +304,8 @@ namespace mibelia
                 case 203: return string.Join(" ", config.CmdsMONOREAL);
                 case 204: break;
             }
-            return command;
+            command = TrimNewLine(command);
+            return command.Length != 1 ? command.TrimEnd('!') : command;
         }
 
         /// <summary>

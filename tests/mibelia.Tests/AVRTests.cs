@@ -33,6 +33,11 @@ namespace mibelia.Tests
                         // Code byte 11 stands for "LAMP status".
                         Assert.Equal(1, ShowController.CountOf(controller.Ask("\x0b"), "COM22:on"));
                         Assert.EndsWith("LAMP status\r\n", second.Device.Received);
+
+                        // Code byte 10, a lone LF, stands for "LAMP off".
+                        reply = controller.Ask("\n");
+                        Assert.Equal(1, ShowController.CountOf(reply, "COM21:off"));
+                        Assert.Equal(1, ShowController.CountOf(reply, "COM22:off"));
                     }
                 }
                 finally

@@ -47,6 +47,11 @@ namespace mibelia.Tests
                     reply = controller.Ask("<");
                     Assert.Equal(2, ShowController.CountOf(reply, "127.0.0.2:00") + ShowController.CountOf(reply, "127.0.0.2:1"));
                     Assert.EndsWith("1234\r\nCR1\r\n\r1234\r\nCR0\r\n\r", second.Received);
+
+                    // Code byte 13, a lone CR, stands for the configured CMDsUnBlank.
+                    mibeliaConfig.CmdsUNBLANK = new List<string> { "CR1" };
+                    Assert.Equal(1, ShowController.CountOf(controller.Ask("\r"), "127.0.0.2:1"));
+                    Assert.EndsWith("1234\r\nCR1\r\n\r", second.Received);
                 }
                 sanyo.Stop();
             }
