@@ -268,6 +268,8 @@ namespace mibelia
             lock (_locker)
             {
                 _answers.Clear();
+                if (command?.Length > 1)
+                    command = TrimString(command);
                 if (command?.Length == 1)
                 {
                     switch ((byte)command[0])

@@ -30,8 +30,8 @@ namespace mibelia.Tests
                         Assert.Equal(1, ShowController.CountOf(reply, "COM21:on"));
                         Assert.Equal(1, ShowController.CountOf(reply, "COM22:on"));
 
-                        // Code byte 11 stands for "LAMP status".
-                        Assert.Equal(1, ShowController.CountOf(controller.Ask("\x0b"), "COM22:on"));
+                        // Code byte 11 stands for "LAMP status", also with a trailing CR.
+                        Assert.Equal(1, ShowController.CountOf(controller.Ask("\x0b\r"), "COM22:on"));
                         Assert.EndsWith("LAMP status\r\n", second.Device.Received);
 
                         // Code byte 10, a lone LF, stands for "LAMP off".
