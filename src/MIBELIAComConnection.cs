@@ -309,10 +309,11 @@ namespace mibelia {
                         }
                         // A freshly opened board gets 5 s to start up. Then the first ID request
                         // is sent and its reply thrown away, so the boot output does not end up in
-                        // the real reply.
+                        // the real reply. A read that timed out has closed the port, so it is
+                        // opened again for the real request.
                         Thread.Sleep(5000); // wait for avr to be initialized
                         // read the boot message 
-                        try { WriteLine("get ID\r"); string receivedID = ReadLine(); } catch (Exception) { }
+                        try { WriteLine("get ID\r"); string receivedID = ReadLine(); } catch (Exception) { Open(); }
                     }
 
                     WriteLine("get ID\r");

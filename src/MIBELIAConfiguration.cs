@@ -228,6 +228,18 @@ namespace mibelia
         }
 
         /// <summary>
+        /// The first non-empty component after the keyword, so repeated separators before a value
+        /// are skipped; null if the line has no value.
+        /// </summary>
+        private string firstValue(string[] components) {
+            for (int i = 1; i < numComponents(components); i++) {
+                if (components[i].Length > 0)
+                    return components[i];
+            }
+            return null;
+        }
+
+        /// <summary>
         /// Read a string component from a line buffer.
         /// </summary>
         /// <param name="buffer">Line from the configuration file.</param>
@@ -239,7 +251,9 @@ namespace mibelia
             if ((buffer == null) || (!buffer.StartsWith(keyWord)))
                 return oldValue;
             string[] components = splitBuffer(buffer);
-            string newValue = components[1];
+            string newValue = firstValue(components);
+            if (newValue == null)
+                return oldValue;
             logger.Info(String.Format("  + {0}: {1}\n", debugText, newValue));
             return newValue;
         }
@@ -335,9 +349,12 @@ namespace mibelia
             if ((buffer == null) || (!buffer.StartsWith(keyWord)))
                 return oldValue;
             string[] components = splitBuffer(buffer);
+            string value = firstValue(components);
+            if (value == null)
+                return oldValue;
             // Int32.Parse throws on text that is not a whole number, or that is outside the 32-bit
             // range. The constructor catches the exception, which stops reading the file.
-            int newValue = Int32.Parse(components[1]);
+            int newValue = Int32.Parse(value);
             logger.Info(String.Format("  + {0}: {1}\n", debugText, newValue));
             return newValue;
         }
@@ -353,20 +370,22 @@ namespace mibelia
         private Parity lineBufferToParityEnum(string buffer, string keyWord, string debugText, Parity oldValue) {
             if ((buffer == null) || (!buffer.StartsWith(keyWord)))
                 return oldValue;
-            string[] components = splitBuffer(buffer);
-            logger.Info(String.Format("  + {0}: {1}\n", debugText, components[1]));
+            string value = firstValue(splitBuffer(buffer));
+            if (value == null)
+                return oldValue;
+            logger.Info(String.Format("  + {0}: {1}\n", debugText, value));
             // Matching is case-insensitive. A word outside the five names leaves the previous
             // parity unchanged.
             Parity newValue = oldValue;
-            if (components[1].ToLower() == "none")
+            if (value.ToLower() == "none")
                 newValue = Parity.None;
-            if (components[1].ToLower() == "even")
+            if (value.ToLower() == "even")
                 newValue = Parity.Even;
-            if (components[1].ToLower() == "mark")
+            if (value.ToLower() == "mark")
                 newValue = Parity.Mark;
-            if (components[1].ToLower() == "odd")
+            if (value.ToLower() == "odd")
                 newValue = Parity.Odd;
-            if (components[1].ToLower() == "space")
+            if (value.ToLower() == "space")
                 newValue = Parity.Space;
             return newValue;
         }
@@ -382,18 +401,20 @@ namespace mibelia
         private StopBits lineBufferToStopBitsEnum(string buffer, string keyWord, string debugText, StopBits oldValue) {
             if ((buffer == null) || (!buffer.StartsWith(keyWord)))
                 return oldValue;
-            string[] components = splitBuffer(buffer);
-            logger.Info(String.Format("  + {0}: {1}\n", debugText, components[1]));
+            string value = firstValue(splitBuffer(buffer));
+            if (value == null)
+                return oldValue;
+            logger.Info(String.Format("  + {0}: {1}\n", debugText, value));
             // A word outside the four names leaves the previous value unchanged. StopBits.None is
             // accepted here, although System.IO.Ports throws when it is assigned to a serial port.
             StopBits newValue = oldValue;
-            if (components[1].ToLower() == "one")
+            if (value.ToLower() == "one")
                 newValue = StopBits.One;
-            if (components[1].ToLower() == "none")
+            if (value.ToLower() == "none")
                 newValue = StopBits.None;
-            if (components[1].ToLower() == "onepointfive")
+            if (value.ToLower() == "onepointfive")
                 newValue = StopBits.OnePointFive;
-            if (components[1].ToLower() == "two")
+            if (value.ToLower() == "two")
                 newValue = StopBits.Two;
             return newValue;
         }

@@ -423,9 +423,9 @@ namespace mibelia
                 }
                 logger.Info("  --> OS COM ports: ", newOSPortList);
 
-                // When the OS reports no ports, the scan is skipped: the active lists keep their
-                // previous contents and no change event fires.
-                if (newOSPortList.Count > 0)
+                // The scan is skipped only when the OS reports no ports and none was active
+                // before. Otherwise it runs, so ports that are gone leave the active lists.
+                if (newOSPortList.Count > 0 || activeAVRPorts.Count + activeSanyoPorts.Count + activeVivitekPorts.Count + activeSeemilePorts.Count > 0)
                 {
                     logger.Info("  --> Inspecting the list... \n");
                     try

@@ -42,6 +42,8 @@ namespace mibelia {
         public void Dispose()
         {
             _deviceWatcher.Stop();
+            _deviceWatcher.EventArrived -= _deviceWatcher_EventArrived;
+            _deviceWatcher.Dispose();
         }
 
         #endregion
@@ -83,6 +85,11 @@ namespace mibelia {
             return scope;
         }
 
+        /// <summary>
+        /// Synchronized, because the device watcher calls it from its own thread while the
+        /// application may call it too: one scan replaces the port list at a time.
+        /// </summary>
+        [MethodImpl(MethodImplOptions.Synchronized)]
         public void DiscoverSerialDevices()
         {
 
@@ -130,9 +137,9 @@ namespace mibelia {
                     // List.Sort uses the default string comparer, so "COM10" sorts before "COM2".
                     p2p.Sort();
                     // The old list object is emptied before it is replaced, so callers still
-                    // holding it will see it empty.
+                    // holding it will see it empty. The setter announces the new list.
                     _serialPorts.Clear();
-                    _serialPorts = p2p;
+                    SerialPorts = p2p;
                     OnChanged(EventArgs.Empty);
                 }
             } catch (ManagementException e) {

@@ -118,7 +118,7 @@ namespace System.Management
 
     public delegate void EventArrivedEventHandler(object sender, EventArrivedEventArgs e);
 
-    public class ManagementEventWatcher
+    public class ManagementEventWatcher : IDisposable
     {
         private Timer _timer;
         private string _lastNames;
@@ -148,6 +148,11 @@ namespace System.Management
         public void Stop()
         {
             _timer?.Dispose();
+        }
+
+        public void Dispose()
+        {
+            Stop();
         }
     }
 

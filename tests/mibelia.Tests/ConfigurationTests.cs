@@ -26,15 +26,21 @@ namespace mibelia.Tests
         {
             MIBELIAConfiguration config = read(
                 "# a comment",
+                // A keyword without a value keeps its default; repeated separators are skipped.
+                "NetworkPIN",
+                "CommandDelay ",
+                "LocalPort  31000",
                 "CommunicationMethod 4",
                 "LocalAVRPort 30001",
                 "LocalSnakePort 30003",
-                "SerialParity Even",
+                "SerialParity,,Even",
                 "SerialStopBits two",
                 "CMDsMonoReal blank=on, appmod_=_user1",
                 "AVRCommunicationMethod 2",
                 "AVRPorts COM3,COM4");
 
+            Assert.Equal(3000, config.CommandDelay);
+            Assert.Equal(31000, config.LocalPort);
             Assert.Equal(4, config.CommunicationMethod);
             Assert.Equal(30001, config.LocalArduinoPort);
             Assert.Equal(30003, config.SnakeServerPort);

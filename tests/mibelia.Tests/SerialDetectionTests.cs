@@ -13,12 +13,25 @@ namespace mibelia.Tests
         [Fact]
         public void EachDeviceLandsInItsOwnListAndALostPortIsDropped()
         {
+            // A board that is still booting lets its first ID request go unanswered.
+            Func<string, string> board = Device.AVR(7);
+            bool booting = true;
+            Func<string, string> bootingBoard = command =>
+            {
+                if (!booting || !command.EndsWith("get ID"))
+                    return board(command);
+                booting = false;
+                return null;
+            };
             using (SerialLink seemile = new SerialLink("COM41", "!#", Device.Seemile()))
             using (SerialLink sanyo = new SerialLink("COM42", "\r\n", Device.Sanyo))
             using (SerialLink vivitek = new SerialLink("COM43", "\r\n", Device.Vivitek))
-            using (SerialLink avr = new SerialLink("COM44", "\r\n", Device.AVR(7)))
+            using (SerialLink avr = new SerialLink("COM44", "\r\n", bootingBoard))
             {
-                MIBELIASerialPortManager manager = new MIBELIASerialPortManager(new MIBELIAConfiguration(new Logger()), new Logger());
+                MIBELIASerialPortManager manager = new MIBELIASerialPortManager(new MIBELIAConfiguration(new Logger()) { AVRTimeOut = 1000 }, new Logger());
+                SerialPortManager ports = (SerialPortManager)typeof(MIBELIASerialPortManager).GetField("serManager", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(manager);
+                List<string> announced = new List<string>();
+                ports.PropertyChanged += (sender, e) => announced.Add(e.PropertyName);
                 List<string> raised = new List<string>();
                 ManualResetEvent sanyoChanged = new ManualResetEvent(false);
                 manager.SeemileChanged += (sender, e) => raised.Add("Seemile");
@@ -34,6 +47,7 @@ namespace mibelia.Tests
                     Assert.Equal(new[] { "COM43" }, manager.activeVivitekPorts);
                     Assert.Equal(new[] { "COM44" }, manager.activeAVRPorts);
                     Assert.Equal(new[] { "Seemile", "Sanyo", "Vivitek", "AVR" }, raised);
+                    Assert.Contains("SerialPorts", announced);
 
                     // The device watcher sees the port go and has the ports discovered again.
                     sanyoChanged.Reset();
@@ -42,11 +56,21 @@ namespace mibelia.Tests
                     Assert.Empty(manager.activeSanyoPorts);
                     Assert.Equal(new[] { "COM41" }, manager.activeSeemilePorts);
                     Assert.Equal(new[] { "Seemile", "Sanyo", "Vivitek", "AVR", "Sanyo" }, raised);
+
+                    // With no port left at all, the lists are emptied too.
+                    seemile.Dispose();
+                    vivitek.Dispose();
+                    avr.Dispose();
+                    for (int i = 0; i < 100 && manager.activeSeemilePorts.Count + manager.activeVivitekPorts.Count + manager.activeAVRPorts.Count > 0; i++)
+                        Thread.Sleep(100);
+                    Assert.Empty(manager.activeSeemilePorts);
+                    Assert.Empty(manager.activeVivitekPorts);
+                    Assert.Empty(manager.activeAVRPorts);
                 }
                 finally
                 {
                     // Stops the device watcher, which would go on probing the ports of later tests.
-                    ((IDisposable)typeof(MIBELIASerialPortManager).GetField("serManager", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(manager)).Dispose();
+                    ports.Dispose();
                 }
             }
         }
