@@ -23,7 +23,8 @@ namespace mibelia
         private int _portSpeed;
         private int _timeout;
 
-        private List<MIBELIAComConnection> _connections;
+        // Empty while the AVR communication module is disabled.
+        private List<MIBELIAComConnection> _connections = new List<MIBELIAComConnection>();
         private static Barrier _barrierStart;
         private static Barrier _barrierEnd;
         
@@ -104,6 +105,8 @@ namespace mibelia
 
             foreach (var conn in _connections)
                 conn.Close();
+
+            _tcpServer.Stop();
         }
 
         ~MIBELIAToAVR()
@@ -255,8 +258,7 @@ namespace mibelia
                 { cnt++; }
                 if (!p.HasExited)
                     p.Kill();
-                else
-                    p.Close();
+                p.Close();
             }
         }
 
@@ -400,8 +402,8 @@ namespace mibelia
                                     {
                                         string s = $"{answer.Item1}:{answer.Item2} ";
                                         extlogger.Info(s);
-                                        char[] cs = s.ToCharArray();
-                                        conn.Write(Encoding.UTF8.GetBytes(cs), 0, cs.Length);
+                                        byte[] bs = Encoding.UTF8.GetBytes(s);
+                                        conn.Write(bs, 0, bs.Length);
                                     }
                                     extlogger.Info($"\n");
                                     conn.WriteByte((byte)'\n');
@@ -412,8 +414,10 @@ namespace mibelia
                                     extlogger.Error($"TCP server is unable to write to stream {conn._server.LocalIPAddress}:{conn._server.LocalPort} --> {e.Message}\n");
                                 }
                             }
+                            // Cleared once the command is processed: a command without its line
+                            // end yet waits for the rest of it.
+                            _receivedStr = "";
                         }
-                        _receivedStr = "";
                     }
                     else
                         conn.EndConnection();

@@ -16,8 +16,8 @@ namespace mibelia
         // list of ports that are (still) a Beamer in current 'communicationWithBeamers'
         private List<string> _currentBeamerSerialPorts;
 
-        // one connection per projector (serial port or IP)
-        private List<MIBELIASanyoConnection> _connections;
+        // one connection per projector (serial port or IP); none while the module is disabled
+        private List<MIBELIASanyoConnection> _connections = new List<MIBELIASanyoConnection>();
 
         // connecting to different serial ports via a barriers seems to speed up the connection
         private bool _syncOnBarriers;
@@ -106,6 +106,7 @@ namespace mibelia
         {
             foreach (Thread thread in threadList) thread.Abort();
             foreach (MIBELIASanyoConnection conn in _connections) conn.Close();
+            _tcpServer.Stop();
         }
 
         ~MIBELIAToSanyo()
@@ -204,7 +205,16 @@ namespace mibelia
             }
             catch (Exception ex)
             {
-                
+                // A connection that fails here, such as a port that does not open, leaves the
+                // barriers, so the other connections' threads go on, and answers ERR.
+                logger.Error($"\t{conn.port}: Exception: {ex.Message}\n");
+                if (_syncOnBarriers)
+                {
+                    _barrierStart.RemoveParticipant();
+                    _barrierEnd.RemoveParticipant();
+                }
+                lock (_locker)
+                    _answers.Add(new Tuple<string, string>(conn.port, "ERR"));
             }
         }
 
@@ -270,7 +280,7 @@ namespace mibelia
                 while (!process.WaitForExit(1000) && count < 30) count++;
 
                 if (!process.HasExited) process.Kill();
-                else process.Close();
+                process.Close();
             }
         }
 
@@ -406,8 +416,8 @@ namespace mibelia
                                     {
                                         string log = $"{answer.Item1}:{answer.Item2} ";
                                         logger.Info(log);
-                                        char[] sendArray = log.ToCharArray();
-                                        conn.Write(System.Text.Encoding.UTF8.GetBytes(sendArray), 0, sendArray.Length);
+                                        byte[] sendArray = System.Text.Encoding.UTF8.GetBytes(log);
+                                        conn.Write(sendArray, 0, sendArray.Length);
                                     }
                                     
 
@@ -420,9 +430,11 @@ namespace mibelia
                                     logger.Error($"TCP server is unable to write to stream {conn._server.LocalIPAddress}:{conn._server.LocalPort} --> {ex.Message}\n");
                                 }
                             }
+
+                            // Cleared once the command is processed: a command without its
+                            // closing "!" yet waits for the rest of it.
+                            _receivedStr = "";
                         }
-                        
-                        _receivedStr = "";
                     }
                     else conn.EndConnection();
                 }

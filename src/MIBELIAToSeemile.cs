@@ -88,6 +88,7 @@ namespace mibelia
         {
             foreach (Thread thread in threadList) thread.Abort();
             foreach (MIBELIAComConnection conn in _connections) conn.Close();
+            _tcpServer.Stop();
         }
 
         public void UpdateSeemilePortList(List<string> newPortList)

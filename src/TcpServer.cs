@@ -268,7 +268,21 @@ namespace mibelia
 		private void ReceivedDataReady_Handler( IAsyncResult asyncResult )
 		{
 			TCPConnectionState state = asyncResult.AsyncState as TCPConnectionState;
-			state._socket.EndReceive( asyncResult );
+			try
+			{
+				state._socket.EndReceive( asyncResult );
+			}
+			catch
+			{
+				// A reset peer, or Stop closing the socket, fails the receive. The socket is no
+				// longer usable, so it is closed and forgotten; Stop has forgotten its own already.
+				lock (this)
+				{
+					_activeConnections.Remove( state );
+					state._socket.Close( );
+				}
+				return;
+			}
 
 			// Once the zero-byte receive completes, no available data is taken to mean the peer
 			// has closed the connection.
@@ -280,9 +294,9 @@ namespace mibelia
 				{
 					state._provider.OnReceiveData( state, _processFunc, _getAnswersFunc, _logger);
 				}
-				catch
+				catch (Exception e)
 				{
-					// ignore
+					_logger.Error(string.Format("TCP server at {0}:{1} failed to process the received data --> {2}\n", _ipAddress, _port, e.Message));
 				}
 
 				// The receive is re-armed only while the socket is still connected, since the
@@ -302,8 +316,9 @@ namespace mibelia
                 _logger.Info(string.Format("\tShutting down the TCP server at {0}:{1} ... ", _ipAddress, _port));
 
 				// Closing the listener completes the outstanding BeginAccept;
-				// ConnectionReady_Handler then sees the null listener and returns.
-				_listener.Close( );
+				// ConnectionReady_Handler then sees the null listener and returns. A second Stop
+				// finds it null and has nothing to close.
+				_listener?.Close( );
 				_listener = null;
 
 				foreach (Object o in _activeConnections)

@@ -227,6 +227,16 @@ namespace mibelia.Tests
         }
 
         /// <summary>
+        /// Sends a part of a request, which waits a moment so that it arrives on its own.
+        /// </summary>
+        public void Send(string part)
+        {
+            byte[] bytes = Encoding.ASCII.GetBytes(part);
+            _client.GetStream().Write(bytes, 0, bytes.Length);
+            Thread.Sleep(300);
+        }
+
+        /// <summary>
         /// Sends a request and returns the reply, which ends with LF CR.
         /// </summary>
         public string Ask(string request)

@@ -58,6 +58,33 @@ namespace mibelia.Tests
         }
 
         [Fact]
+        public void OnAutodetectedSerialPortsAPortThatDoesNotOpenAnswersERRAndTheOthersAnswerToo()
+        {
+            using (SerialLink projector = new SerialLink("COM51", "\r\n", Device.Sanyo))
+            {
+                MIBELIAConfiguration mibeliaConfig = new MIBELIAConfiguration(new Logger())
+                {
+                    CommunicationMethod = 0,
+                    LocalIP = "127.0.0.1",
+                    LocalPort = ShowController.FreePort(),
+                    DynamicBeamerSerialPorts = new List<string> { "COM51", "COM59" }
+                };
+                MIBELIAToSanyo sanyo = new MIBELIAToSanyo(mibeliaConfig, new Logger());
+
+                using (ShowController controller = new ShowController(mibeliaConfig.LocalPort))
+                {
+                    string reply = controller.Ask("CR0 CR1!");
+
+                    Assert.StartsWith("3COM5", reply);
+                    Assert.Equal(1, ShowController.CountOf(reply, "COM51:00"));
+                    Assert.Equal(1, ShowController.CountOf(reply, "COM51:1"));
+                    Assert.Equal(1, ShowController.CountOf(reply, "COM59:ERR"));
+                }
+                sanyo.Stop();
+            }
+        }
+
+        [Fact]
         public void WithoutAConfiguredPinTheDefaultIsSentAndAWrongOneGivesERR()
         {
             int port = ShowController.FreePort();
