@@ -127,8 +127,9 @@ namespace mibelia
                     {
                         case 4:
                         case 5:
-                            mibeliaToSeemile.processCommand(commands);
-                            mibeliaToSeemile.getAnswers();
+                            // Null until a projector port has been autodetected.
+                            mibeliaToSeemile?.processCommand(commands);
+                            mibeliaToSeemile?.getAnswers();
                             break;
                     }
                 }
@@ -395,16 +396,16 @@ namespace mibelia
         }
 
         /// <summary>
-        /// Keeps the aspect ratio. A width change recomputes Width from the new height, and any
-        /// other change recomputes Height from the new width. For example, a height of 600 gives a
+        /// Keeps the aspect ratio. A width change recomputes Height from the new width, and any
+        /// other change recomputes Width from the new height. For example, a height of 600 gives a
         /// width of about 857.
         /// </summary>
         protected override void OnRenderSizeChanged(SizeChangedInfo sizeInfo)
         {
             if (sizeInfo.WidthChanged)
-                Width = sizeInfo.NewSize.Height * aspect;
-            else
                 Height = sizeInfo.NewSize.Width / aspect;
+            else
+                Width = sizeInfo.NewSize.Height * aspect;
         }
 
         protected override void OnInitialized(EventArgs e)
@@ -494,7 +495,8 @@ namespace mibelia
                             // CmdsPOWEROFF must hold at least one entry, because Aggregate throws
                             // InvalidOperationException on an empty sequence.
                             string commands = mibeliaConfig.CmdsPOWEROFF.Aggregate((a, b) => a + " " + b);
-                            mibeliaToSeemile.processCommand(commands);
+                            // Null until a projector port has been autodetected.
+                            mibeliaToSeemile?.processCommand(commands);
                             break;
                     }
                     Thread.Sleep(1000);

@@ -762,15 +762,15 @@ namespace mibelia.ViewModels
 
         /// <summary>
         /// Disables buttons first so a second click cannot queue another command set while this one
-        /// runs; processCommandsThread re-enables them.
+        /// runs; processCommandsThread re-enables them, or this method when nothing is sent.
         /// </summary>
         private void ProcessButtonClick(string buttonContent)
         {
             ButtonEnabled = false;
             lock (_locker)
             {
-                // An unknown caption leaves this empty, so nothing is sent and the buttons stay
-                // disabled.
+                // An unknown caption leaves this empty, so nothing is sent and the buttons are
+                // enabled again.
                 string _commands = string.Empty;
 
                 if (buttonContent == SPowerON)
@@ -857,6 +857,8 @@ namespace mibelia.ViewModels
                     var t1 = new Task(() => processCommandsThread(_commands));
                     t1.Start();
                 }
+                else
+                    ButtonEnabled = true;
             }
         }
         #endregion methods

@@ -62,6 +62,9 @@ namespace mibelia.ViewModels
                         else
                             _snakePoints.Clear();
                         BitmapImage tmpBI = SnakeImageSource as BitmapImage;
+                        // An image that does not load gives no corners, and OK stays disabled.
+                        if (tmpBI == null)
+                            return _snakePoints;
                         // Subtracting one gives the last pixel index, so a 1920x1080 image yields
                         // corners (0,0), (1919,0), (1919,1079) and (0,1079).
                         int width = tmpBI.PixelWidth - 1;
@@ -160,7 +163,9 @@ namespace mibelia.ViewModels
                             // IgnoreImageCache makes the image reload when a file at the same path
                             // is replaced.
                             _image.CreateOptions = BitmapCreateOptions.IgnoreImageCache;
-                            _image.UriSource = new Uri(_snakeImagePath, UriKind.Relative);
+                            // The full path of the file that File.Exists found, relative to the
+                            // working folder or rooted.
+                            _image.UriSource = new Uri(Path.GetFullPath(_snakeImagePath), UriKind.Absolute);
                             _image.EndInit();
                         }
                         catch
