@@ -313,21 +313,21 @@ namespace mibelia {
                         // opened again for the real request.
                         Thread.Sleep(5000); // wait for avr to be initialized
                         // read the boot message 
-                        try { WriteLine("get ID\r"); string receivedID = ReadLine(); } catch (Exception) { Open(); }
+                        try { WriteLine("get ID\r"); ReadLine(); } catch (Exception) { Open(); }
                     }
 
                     WriteLine("get ID\r");
-                    string receivedID2 = ReadLine();
+                    string receivedID = ReadLine();
                     // A reply line containing "|" is skipped, and the next line is taken as the
                     // ID.
-                    if (receivedID2.Contains("|")) {
-                        receivedID2 = ReadLine();
+                    if (receivedID.Contains("|")) {
+                        receivedID = ReadLine();
                     }
                     if (!openFlag) Close();
                     // The port is already closed before parsing, so a parse failure does not leave
                     // it open.
-                    int receiveedIntValue = Int32.Parse(receivedID2);
-                    if (receiveedIntValue <= 0 || receiveedIntValue > 10000)
+                    int receivedIntValue = Int32.Parse(receivedID);
+                    if (receivedIntValue <= 0 || receivedIntValue > 10000)
                     {
                         // if received value doesnt fit serial number space of 4 digits
                         // value is not expected an leafe isAVRConnection false

@@ -93,8 +93,7 @@ namespace mibelia {
         public void DiscoverSerialDevices()
         {
 
-            List<string> p2p = new List<string>();
-            p2p.Clear();
+            List<string> portNames = new List<string>();
 
             try {
                 // Preparing query options
@@ -108,20 +107,20 @@ namespace mibelia {
 
                 // Executing query with prepared Scope and Query
                 using (ManagementObjectSearcher querySearcher = new ManagementObjectSearcher(scope, query)) {
-                    string tBuffer = null;
+                    string caption = null;
                     foreach (ManagementObject mObj in querySearcher.Get()) {
                         if (mObj != null) {
                             // read the friendly name
                             object objPropValue = mObj["Caption"];
                             if (objPropValue != null) {
-                                tBuffer = objPropValue.ToString();
+                                caption = objPropValue.ToString();
                                 // For example, "USB Serial Device (COM3)" gives "COM3". The last
                                 // "(COM" is used in case the caption contains that text earlier.
-                                if (tBuffer.Contains("(COM")) {
-                                    string comName = tBuffer.Substring(tBuffer.LastIndexOf("(COM"))
+                                if (caption.Contains("(COM")) {
+                                    string comName = caption.Substring(caption.LastIndexOf("(COM"))
                                         .Replace("(", string.Empty)
                                         .Replace(")", string.Empty);
-                                    p2p.Add(comName);
+                                    portNames.Add(comName);
                                 }
                             }
                         }
@@ -130,16 +129,16 @@ namespace mibelia {
 
                 // The lists are compared as sets in both directions. A change in order alone, or
                 // in duplicates, raises no event.
-                IEnumerable<string> added = _serialPorts.Except(p2p).ToList();
-                IEnumerable<string> removed = p2p.Except(_serialPorts).ToList();
+                IEnumerable<string> removed = _serialPorts.Except(portNames).ToList();
+                IEnumerable<string> added = portNames.Except(_serialPorts).ToList();
 
                 if (added.Any() || removed.Any()) {
                     // List.Sort uses the default string comparer, so "COM10" sorts before "COM2".
-                    p2p.Sort();
+                    portNames.Sort();
                     // The old list object is emptied before it is replaced, so callers still
                     // holding it will see it empty. The setter announces the new list.
                     _serialPorts.Clear();
-                    SerialPorts = p2p;
+                    SerialPorts = portNames;
                     OnChanged(EventArgs.Empty);
                 }
             } catch (ManagementException e) {
