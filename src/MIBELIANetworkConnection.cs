@@ -63,7 +63,7 @@ namespace mibelia
                     _stream = _client.GetStream();
                     _isConnected = true;
                 }
-                catch (Exception ex) 
+                catch (Exception) 
                 {
                      
                 }    
@@ -84,7 +84,7 @@ namespace mibelia
                     _client.Close();
                     _isConnected = false;
                 }
-                catch (Exception ex)
+                catch (Exception)
                 {
 
                 }
@@ -104,7 +104,7 @@ namespace mibelia
                     Byte[] sendBytes = System.Text.Encoding.ASCII.GetBytes(s);
                     _stream.Write(sendBytes, 0, sendBytes.Length);
                 }
-                catch(Exception ex)
+                catch(Exception)
                 {
                     Disconnect();
                 }
@@ -135,7 +135,7 @@ namespace mibelia
                         while (_stream.DataAvailable);
                     }
                 }
-                catch(Exception ex) {
+                catch(Exception) {
                     b.Clear();
                     Disconnect();
                 }

@@ -152,9 +152,9 @@ namespace mibelia
             {
                 logger.Info($"\t + {portName}\n");
                 currentPorts.Add(portName);
-                MIBELIAComConnection newpconn = newConnection(portName);
-                newpconn.Open();
-                connections.Add(newpconn);
+                MIBELIAComConnection connection = newConnection(portName);
+                connection.Open();
+                connections.Add(connection);
             }
             logger.Info("Updating the serial connection(s) ist complete.\n");
         }
@@ -338,8 +338,8 @@ namespace mibelia
                     try
                     {
                         MIBELIAComConnection conn = item;
-                        Thread ta = new Thread(() => processCommandSingle(conn, command));
-                        threadList.Add(ta);
+                        Thread thread = new Thread(() => processCommandSingle(conn, command));
+                        threadList.Add(thread);
                         threadList[cnt].Start();
                         cnt++;
                     }
@@ -396,8 +396,8 @@ namespace mibelia
                                 try
                                 {
                                     extlogger.Info($"sending {answers.Count} answers: ");
-                                    byte no = (byte)answers.Count;
-                                    conn.Write(Encoding.UTF8.GetBytes(no.ToString()), 0, no.ToString().Length);
+                                    byte count = (byte)answers.Count;
+                                    conn.Write(Encoding.UTF8.GetBytes(count.ToString()), 0, count.ToString().Length);
                                     foreach (var answer in answers)
                                     {
                                         string s = $"{answer.Item1}:{answer.Item2} ";

@@ -142,9 +142,9 @@ namespace mibelia
                 foreach (string port in addPorts) {
                     logger.Info($"\t + {port}\n");
                     _currentBeamerSerialPorts.Add(port);
-                    MIBELIASanyoConnection new_ = new MIBELIASanyoConnection(logger, port, 5000, true, _mibeliaConfig.SerialSpeed, Parity.None, 8, StopBits.One);
-                    new_.Open();
-                    _connections.Add(new_);
+                    MIBELIASanyoConnection newConnection = new MIBELIASanyoConnection(logger, port, 5000, true, _mibeliaConfig.SerialSpeed, Parity.None, 8, StopBits.One);
+                    newConnection.Open();
+                    _connections.Add(newConnection);
                 }
 
                 logger.Info("Updating the serial connection(s) ist complete.\n");
