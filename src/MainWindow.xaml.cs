@@ -435,7 +435,7 @@ namespace mibelia
             notifyIcon.Visibility = notifyIcon.Visibility == Visibility.Visible ? Visibility.Collapsed : Visibility.Visible;
         }
 
-        private void ShowHideMainindow()
+        private void ShowHideMainWindow()
         {
             if (Visibility == Visibility.Hidden)
             {
@@ -456,13 +456,13 @@ namespace mibelia
         {
             if (e.ChangedButton == MouseButton.Left)
             {
-                ShowHideMainindow();
+                ShowHideMainWindow();
             }
         }
 
         private void OnShowHideClick(object sender, RoutedEventArgs e)
         {
-            ShowHideMainindow();
+            ShowHideMainWindow();
         }
 
         private void OnExitClick(object sender, RoutedEventArgs e)

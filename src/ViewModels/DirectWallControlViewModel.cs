@@ -15,7 +15,7 @@ namespace mibelia.ViewModels
     /// </summary>
     public class DirectWallControlViewModel : MIBELIAViewModelBase
     {
-        private MIBELIAConfiguration _mibeLiaConfig;
+        private MIBELIAConfiguration _mibeliaConfig;
         private MIBELIAToSeemile _mibeliaToSeemile;
         private readonly DelegateCommand<string> _clickOnButtonCommand;
         private bool _buttonEnabled;        
@@ -133,12 +133,12 @@ namespace mibelia.ViewModels
         #region properties
         public MIBELIAConfiguration MIBELIAConfig
         {
-            get => _mibeLiaConfig;
+            get => _mibeliaConfig;
             set
             {
                 lock (_locker)
                 {
-                    _mibeLiaConfig = value;
+                    _mibeliaConfig = value;
                 }
             }
         }
@@ -635,8 +635,8 @@ namespace mibelia.ViewModels
                         logger.Info($"Processing command(s): {_commands}\n");
                         // The task is started inside the lock, but it only reads the captured
                         // string, so the setter does not wait for the projector reply.
-                        var t1 = new Task(() => processCommandsThread(_commands));
-                        t1.Start();
+                        var task = new Task(() => processCommandsThread(_commands));
+                        task.Start();
                     }
                     OnPropertyChanged(new PropertyChangedEventArgs("SelectedGammaValue"));
                 }
@@ -659,8 +659,8 @@ namespace mibelia.ViewModels
                     {
                         string _commands = "ct=" + value;
                         logger.Info($"Processing command(s): {_commands}\n");
-                        var t1 = new Task(() => processCommandsThread(_commands));
-                        t1.Start();
+                        var task = new Task(() => processCommandsThread(_commands));
+                        task.Start();
                     }
                     OnPropertyChanged(new PropertyChangedEventArgs("SelectedCTValue"));
                 }
@@ -731,9 +731,9 @@ namespace mibelia.ViewModels
             // disabled after a click.
             if (mibeliaToSeemile == null)
                 return;
-            Thread t1 = new System.Threading.Thread(() => mibeliaToSeemile.processCommand(commands));
-            t1.Start();
-            t1.Join();
+            Thread thread = new System.Threading.Thread(() => mibeliaToSeemile.processCommand(commands));
+            thread.Start();
+            thread.Join();
             // Get Answer List
             List<Tuple<string, string>> _answers = mibeliaToSeemile.getAnswers();
             // Write it to log
@@ -813,10 +813,9 @@ namespace mibelia.ViewModels
                 {
                     // Copies the stereo list so that AddRange does not append the image mode
                     // commands to the configuration's own list.
-                    List<string> _tmp0 = new List<string>(MIBELIAConfig.CmdsGETSTEREOMODE);
-                    List<string> _tmp1 = MIBELIAConfig.CmdsGETIMAGEMODE;
-                    _tmp0.AddRange(_tmp1);
-                    _commands = stringArrayToSingleString(_tmp0);
+                    List<string> queries = new List<string>(MIBELIAConfig.CmdsGETSTEREOMODE);
+                    queries.AddRange(MIBELIAConfig.CmdsGETIMAGEMODE);
+                    _commands = stringArrayToSingleString(queries);
                 }
                 if (buttonContent == S3DFS)
                     _commands = stringArrayToSingleString(MIBELIAConfig.Cmds3DFS);
@@ -854,8 +853,8 @@ namespace mibelia.ViewModels
                 if (!String.IsNullOrEmpty(_commands))
                 {
                     logger.Info($"Processing command(s): {_commands}\n");
-                    var t1 = new Task(() => processCommandsThread(_commands));
-                    t1.Start();
+                    var task = new Task(() => processCommandsThread(_commands));
+                    task.Start();
                 }
                 else
                     ButtonEnabled = true;

@@ -61,14 +61,14 @@ namespace mibelia.ViewModels
                             _snakePoints = new PointCollection();
                         else
                             _snakePoints.Clear();
-                        BitmapImage tmpBI = SnakeImageSource as BitmapImage;
+                        BitmapImage bitmap = SnakeImageSource as BitmapImage;
                         // An image that does not load gives no corners, and OK stays disabled.
-                        if (tmpBI == null)
+                        if (bitmap == null)
                             return _snakePoints;
                         // Subtracting one gives the last pixel index, so a 1920x1080 image yields
                         // corners (0,0), (1919,0), (1919,1079) and (0,1079).
-                        int width = tmpBI.PixelWidth - 1;
-                        int height = tmpBI.PixelHeight - 1;
+                        int width = bitmap.PixelWidth - 1;
+                        int height = bitmap.PixelHeight - 1;
                         _snakePoints.Add(new System.Windows.Point(0, 0));
                         _snakePoints.Add(new System.Windows.Point(width, 0));
                         _snakePoints.Add(new System.Windows.Point(width, height));
