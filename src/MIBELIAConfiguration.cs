@@ -288,13 +288,13 @@ namespace mibelia
             int m = 0;
             for (int i = 1; i < numComponents(components); i++) {
                 if (components[i].Length > 0){
-                    String myString = components[i].Trim();
+                    String item = components[i].Trim();
                     // Spaces cannot appear inside an item because they separate items. An
                     // underscore stands for a space instead, so "appmod_=_user1" becomes "appmod =
                     // user1".
-                    myString = myString.Replace('_', ' ');
-                    newValue.Add(myString);
-                    logger.Info(String.Format("{0}", myString));
+                    item = item.Replace('_', ' ');
+                    newValue.Add(item);
+                    logger.Info(String.Format("{0}", item));
                     if (m < numItems - 1)
                         logger.Info(", ");
                     else
